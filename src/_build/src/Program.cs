@@ -178,8 +178,8 @@ internal class Program
             if (failure != null)
             {
                 poll.Stop();
-                splash.Close();
                 MessageBox.Show(failure, "T-Nesting");
+                splash.Close();
                 ctx.ExitThread();
                 return;
             }
