@@ -25,7 +25,7 @@ public class ShellTests
     {
         string dir = Directory.CreateTempSubdirectory("tnest-").FullName;
         using (var p = Start(dir, "python3", "--splash-preview", Path.Combine(dir, "f.png")))
-            ExitsWith(p, 0, 30);
+            ExitsCleanly(p, 30);
         foreach (string t in new[] { "0.5", "1.0", "1.5", "2.0", "2.6", "3.4", "4.0" })
             Assert.True(File.Exists(Path.Combine(dir, "f_" + t + ".png")), "f_" + t + ".png");
         Assert.NotEqual(File.ReadAllBytes(Path.Combine(dir, "f_0.5.png")), File.ReadAllBytes(Path.Combine(dir, "f_4.0.png")));
@@ -38,7 +38,7 @@ public class ShellTests
         using (var p = Start(home, "python3", "--auto-close", "4"))
         {
             Assert.True(WaitFor(() => Xdotool("search", "--name", "stand-in server") != "", 20), "no window named with the page's title");
-            ExitsWith(p, 0, 30);
+            ExitsCleanly(p, 30);
         }
         string log = File.ReadAllText(Path.Combine(home, "backend.log"));
         Match start = Regex.Match(log, @"^T-Nesting \d{4}-\d\d-\d\d \d\d:\d\d:\d\d port (\d+) data (.+)$", RegexOptions.Multiline);
@@ -78,7 +78,7 @@ public class ShellTests
         try
         {
             using (var p = Start(home, "python3", "--port", port.ToString(), "--auto-close", "3"))
-                ExitsWith(p, 0, 30);
+                ExitsCleanly(p, 30);
         }
         finally { server.Stop(); }
         Assert.False(File.Exists(Path.Combine(home, "backend.log")), "a server was started");
@@ -101,7 +101,7 @@ public class ShellTests
         try
         {
             using (var p = Start(home, py, "--auto-close", "3"))
-                ExitsWith(p, 0, 30);
+                ExitsCleanly(p, 30);
             pids = new[] { "script.pid", "child.pid" }.Select(f => int.Parse(File.ReadAllText(Path.Combine(home, f)))).ToArray();
             Assert.False(Alive(pids[0]), "the server's script is alive");
             Assert.False(Alive(pids[1]), "the script's child is alive");
@@ -123,7 +123,7 @@ public class ShellTests
             Assert.True(WaitFor(() => Xdotool("search", "--name", "^T-Nesting$") != "", 20), "no message box");
             Assert.Equal("", Xdotool("search", "--name", "T-Nesting Studio"));
             Xdotool("key", "Return");
-            ExitsWith(p, 0, 15);
+            ExitsCleanly(p, 15);
         }
     }
 
@@ -141,12 +141,12 @@ public class ShellTests
         return Process.Start(psi);
     }
 
-    static void ExitsWith(Process p, int code, int seconds)
+    static void ExitsCleanly(Process p, int seconds)
     {
         bool exited = p.WaitForExit(seconds * 1000);
         if (!exited) p.Kill(true);
         Assert.True(exited, "T-Nesting did not exit in " + seconds + " s");
-        Assert.Equal(code, p.ExitCode);
+        Assert.Equal(0, p.ExitCode);
     }
 
     static bool WaitFor(Func<bool> done, int seconds)
