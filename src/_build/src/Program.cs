@@ -131,18 +131,18 @@ internal class Program
         var bootThread = new Thread(delegate ()
         {
             if (PortOpen(port)) { ready = true; return; }   // an instance is already running; reattach
-            string ameDir = Path.Combine(exeDir, "backend");
+            string backendDir = Path.Combine(exeDir, "backend");
             string py = Path.Combine(exeDir, "runtime", "python.exe");
             if (!File.Exists(py)) py = Environment.GetEnvironmentVariable("TNEST_PY") ?? "python";
             try
             {
-                var psi = new ProcessStartInfo(py, "\"" + Path.Combine(ameDir, "run.py") + "\" --no-browser --port " + port)
+                var psi = new ProcessStartInfo(py, "\"" + Path.Combine(backendDir, "run.py") + "\" --no-browser --port " + port)
                 {
-                    UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = ameDir,
+                    UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = backendDir,
                     RedirectStandardOutput = true, RedirectStandardError = true
                 };
                 psi.EnvironmentVariables["TNEST_DATA"] = Path.Combine(home, "data");
-                psi.EnvironmentVariables["TNEST_AME_PATH"] = ameDir;
+                psi.EnvironmentVariables["TNEST_AME_PATH"] = backendDir;
                 psi.EnvironmentVariables["PYTHONUNBUFFERED"] = "1";
                 psi.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
                 Log("T-Nesting " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " port " + port + " data " + home);
