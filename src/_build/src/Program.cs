@@ -101,15 +101,14 @@ internal class Program
             splash.Opacity = 1;
             splash.Show();
             string stem = Path.ChangeExtension(preview, null);
-            double[] ts = { 0.5, 1.0, 1.5, 2.0, 2.6, 3.4, 4.0 };
-            foreach (double tt in ts)
+            foreach (double t in new[] { 0.5, 1.0, 1.5, 2.0, 2.6, 3.4, 4.0 })
             {
-                splash.Frozen = tt;
+                splash.Frozen = t;
                 splash.Refresh();
                 using (var bmp = new Bitmap(splash.Width, splash.Height))
                 {
                     splash.DrawToBitmap(bmp, new Rectangle(0, 0, splash.Width, splash.Height));
-                    bmp.Save(stem + "_" + tt.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + ".png", System.Drawing.Imaging.ImageFormat.Png);
+                    bmp.Save(stem + "_" + t.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + ".png", System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
             return;
