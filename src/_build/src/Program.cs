@@ -26,7 +26,6 @@ internal class Program
 {
     static string logPath;
     private static readonly object logLock = new object();
-    static int appPort;
 
     [DllImport("user32.dll", SetLastError = true)]
     static extern bool SetProcessDpiAwarenessContext(IntPtr value);
@@ -87,7 +86,6 @@ internal class Program
             else if (args[i] == "--splash-preview") preview = args[++i];
         }
         if (port == 0) port = FreePort();
-        appPort = port;
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
@@ -320,7 +318,7 @@ internal class Program
         form.FormClosing += delegate
         {
             try { form.Hide(); } catch { }
-            SignalCleanExit(appPort);
+            SignalCleanExit(port);
         };
         form.FormClosed += delegate
         {
